@@ -43,20 +43,21 @@ namespace SolteBex { public sealed class Engine {
  /// Accepts only '/'-separated relative paths with no empty, "." or ".." segment, no trailing space
  /// or dot, no invalid characters and no reserved device name before the first dot; for example
  /// "a//b" or "x/../y" is refused. The combined path must then fall strictly under root plus a
- /// backslash and must contain no links.
+ /// separator and must contain no links.
  /// </summary>
- public static string Safe(string root, string relative) { if(string.IsNullOrWhiteSpace(relative)||relative.Contains("\\")||relative.Contains(":")||relative.Split('/').Any(x=>x.Length==0||x=="."||x==".."||x.IndexOfAny(Path.GetInvalidFileNameChars())>=0||x.EndsWith(" ")||x.EndsWith(".")||Regex.IsMatch(x.Split('.')[0],"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$",RegexOptions.IgnoreCase))) throw new IOException("مسار ملف غير آمن."); string full=Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar))); string rootFull=Path.GetFullPath(root).TrimEnd('\\'); if(!full.StartsWith(rootFull+"\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("مسار خارج مجلد اللعبة."); NoLinks(full); return full; }
+ public static string Safe(string root, string relative) { if(string.IsNullOrWhiteSpace(relative)||relative.Contains("\\")||relative.Contains(":")||relative.Split('/').Any(x=>x.Length==0||x=="."||x==".."||x.IndexOfAny(Path.GetInvalidFileNameChars())>=0||x.EndsWith(" ")||x.EndsWith(".")||Regex.IsMatch(x.Split('.')[0],"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$",RegexOptions.IgnoreCase))) throw new IOException("مسار ملف غير آمن."); string full=Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar))); string rootFull=Path.GetFullPath(root).TrimEnd('\\',Path.DirectorySeparatorChar); if(!full.StartsWith(rootFull+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("مسار خارج مجلد اللعبة."); NoLinks(full); return full; }
  /// <summary>
  /// Throws on the first running process that matches; the using disposes that Process object as the
  /// exception leaves.
  /// </summary>
  void Closed() { foreach(Process process in package.ProcessNames.SelectMany(Process.GetProcessesByName)) using(process) throw new IOException("أغلق اللعبة ثم أعد المحاولة."); }
  /// <summary>
- /// Requires a drive-letter path such as "C:\Games\X". The longest paths the engine will create are
+ /// Requires a drive-letter path such as "C:\Games\X", or, where '/' is the separator, an absolute
+ /// path such as "/home/x/Games/X". The longest paths the engine will create are
  /// built with 32 zeros in place of a "N"-format GUID and checked before anything is touched; with
  /// a 200-character root, a 47-character relative path gives 200+1+47=248 and is rejected.
  /// </summary>
- string Root(string root) { if(string.IsNullOrWhiteSpace(root)||root.Length<3||!char.IsLetter(root[0])||root[1]!=':'||(root[2]!='\\'&&root[2]!='/')) throw new IOException("اختر مسارًا محليًا كاملًا لمجلد اللعبة."); root=Path.GetFullPath(root).TrimEnd('\\'); string[] longPaths=new [] { BackupName+"-reserve-"+new string('0',32)+"/state.xml.new-"+new string('0',32), BackupName+"/state.xml.new-"+new string('0',32), BackupName+"/restore-"+new string('0',32) }.Concat(package.Files.Select(item => { string file=(string)item.Attribute("path"); return new [] { file, BackupName+"/original/"+file, BackupName+"/stage/"+file }; }).SelectMany(item => item)).Distinct().ToArray(); if(longPaths.Any(path => root.Length+1+path.Length>=248)) throw new IOException("مسار اللعبة طويل على هذا المثبّت. انقلها من ستيم إلى مكتبة بمسار أقصر، ثم أعد المحاولة. لم تتغير ملفات اللعبة."); if(!Directory.Exists(root)||!File.Exists(Safe(root,package.Executable))) throw new IOException("اختر مجلد اللعبة الذي يحتوي على ملف تشغيلها."); NoLinks(root); return root; }
+ string Root(string root) { if(string.IsNullOrWhiteSpace(root)||root.Length<3||(!char.IsLetter(root[0])||root[1]!=':'||(root[2]!='\\'&&root[2]!='/'))&&(root[0]!='/'||Path.DirectorySeparatorChar!='/')) throw new IOException("اختر مسارًا محليًا كاملًا لمجلد اللعبة."); root=Path.GetFullPath(root).TrimEnd('\\',Path.DirectorySeparatorChar); string[] longPaths=new [] { BackupName+"-reserve-"+new string('0',32)+"/state.xml.new-"+new string('0',32), BackupName+"/state.xml.new-"+new string('0',32), BackupName+"/restore-"+new string('0',32) }.Concat(package.Files.Select(item => { string file=(string)item.Attribute("path"); return new [] { file, BackupName+"/original/"+file, BackupName+"/stage/"+file }; }).SelectMany(item => item)).Distinct().ToArray(); if(longPaths.Any(path => root.Length+1+path.Length>=248)) throw new IOException("مسار اللعبة طويل على هذا المثبّت. انقلها من ستيم إلى مكتبة بمسار أقصر، ثم أعد المحاولة. لم تتغير ملفات اللعبة."); if(!Directory.Exists(root)||!File.Exists(Safe(root,package.Executable))) throw new IOException("اختر مجلد اللعبة الذي يحتوي على ملف تشغيلها."); NoLinks(root); return root; }
  /// <summary>
  /// The executable only has to match one of the sources' Executable hashes, but every identity file
  /// must exist and match its single recorded hash.

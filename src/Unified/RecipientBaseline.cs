@@ -27,8 +27,9 @@ namespace SolteBex.Unified {
 			// rejected by the length check.
 			root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
 			Engine.NoLinks(root);
-			// The second character must be a colon, so UNC and relative forms never pass.
-			if (root.Length < 3 || root[1] != ':' || !Directory.Exists(root)) throw new IOException("اختَر مجلد لعبة محليًا.");
+			// The second character must be a colon, so UNC and relative forms never pass; where '/' is the
+			// separator, an absolute path starts with it instead.
+			if (root.Length < 3 || root[1] != ':' && (root[0] != '/' || Path.DirectorySeparatorChar != '/') || !Directory.Exists(root)) throw new IOException("اختَر مجلد لعبة محليًا.");
 
 			// A template that already carries Sources is used as given, and only the presence of
 			// its executable is checked.
@@ -160,7 +161,7 @@ namespace SolteBex.Unified {
 		/// DriveInfo is asked.
 		/// </summary>
 		public static void Validate(Package package, string root, bool restoring, Func<string, long> available = null) {
-			if (string.IsNullOrWhiteSpace(root) || root.Length < 3 || !char.IsLetter(root[0]) || root[1] != ':' || root[2] != '\\') throw new IOException("اختَر مجلد اللعبة على قرص محلي.");
+			if (string.IsNullOrWhiteSpace(root) || root.Length < 3 || (!char.IsLetter(root[0]) || root[1] != ':' || root[2] != '\\') && (root[0] != '/' || Path.DirectorySeparatorChar != '/')) throw new IOException("اختَر مجلد اللعبة على قرص محلي.");
 			Engine.NoLinks(root);
 			// Every package file must carry a bytes attribute, since the long cast does not accept
 			// a missing one.
