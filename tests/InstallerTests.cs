@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MineLia.Tests {
 /// <summary>The installer's window driven as a user would: its buttons are clicked and its messages pumped.</summary>
-public class InstallerTests {
+[Collection("Steam home")] public class InstallerTests {
  static T Find<T>(Form form, string name) where T : Control { return (T)form.Controls.Find(name, true).Single(); }
  static InstallerForm Open(Package package, string root, int discovery = 0) { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); var form = new InstallerForm(package, root, discovery, null, null); form.Show(); Pump(() => false, 300); return form; }
  static void Pump(Func<bool> done, int milliseconds = 60000) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < milliseconds) { Application.DoEvents(); Thread.Sleep(10); } }
