@@ -13,7 +13,7 @@ public class LibraryEnvironment{public virtual LibraryServiceState ReadState(){r
 /// <summary>
 /// A size in Arabic units, with one decimal from the kilobyte up: 1536 gives "1.5 كيلوبايت".
 /// </summary>
-public static class LibraryOperation{static readonly string[] Units={"بايت","كيلوبايت","ميجابايت","جيجابايت","تيرابايت"};public static string Bytes(long bytes){double value=Math.Max(0,bytes);int unit=0;while(value>=1024&&unit<Units.Length-1){value/=1024;unit++;}return (unit==0?value.ToString("0",System.Globalization.CultureInfo.InvariantCulture):value.ToString("0.#",System.Globalization.CultureInfo.InvariantCulture))+" "+Units[unit];}}
+public static class LibraryOperation{static readonly string[] Units={"بايت","كيلوبايت","ميجابايت","جيجابايت","تيرابايت"};public static string Bytes(long bytes){double value=Math.Max(0,bytes);int unit=0;while(value>=1024&&unit<Units.Length-1){value/=1024;unit++;}return value.ToString(unit==0?"0":"0.#",System.Globalization.CultureInfo.InvariantCulture)+" "+Units[unit];}}
 // pending issue 7
 public sealed class CachedContent:IDisposable{public Stream Open(){throw new NotImplementedException();}public void Dispose(){}}
 // pending issue 7
