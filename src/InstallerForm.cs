@@ -49,10 +49,10 @@ Shown+=async(sender,args)=>{if(root==null)await Find(discoveryMilliseconds);else
 Controls.AddRange(new Control[]{title,versions,hint,steps,address,browse,install,restore,progress,status,reminder,free});Controls.AddRange(links);AcceptButton=install;}
 Label Link(string text,string url,Rectangle bounds){var link=Brand.Label(text,bounds,10,Brand.Green);link.Font=new Font(link.Font,FontStyle.Underline);link.Cursor=Cursors.Hand;link.TextAlign=ContentAlignment.MiddleCenter;if(url!=null)link.Click+=(sender,args)=>{try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception error){Show(error);}};return link;}
 /// <summary>
-/// The search runs off the UI thread and is abandoned after the given time. A path that the user
+/// The search runs off the UI thread and is cancelled after the given time. A path that the user
 /// typed in the meantime is kept.
 /// </summary>
-async Task Find(int milliseconds){hint.Text="نبحث عن مجلد اللعبة…";var token=new CancellationTokenSource(milliseconds);var search=Task.Run(()=>Discover(package.Manifest,new string[0],token.Token));await Task.WhenAny(search,Task.Delay(milliseconds));if(IsDisposed)return;
+async Task Find(int milliseconds){hint.Text="نبحث عن مجلد اللعبة…";Task<string[]> search;using(var token=new CancellationTokenSource()){search=Task.Run(()=>Discover(package.Manifest,new string[0],token.Token));await Task.WhenAny(search,Task.Delay(milliseconds));token.Cancel();}if(IsDisposed)return;
 var found=search.Status==TaskStatus.RanToCompletion?search.Result:new string[0];if(found.Length>0){if(path.Text.Trim()=="")path.Text=found[0];hint.Text="وجدنا مجلد اللعبة. تأكد منه ثم ثبّت التعريب.";}else{steps.Visible=true;hint.Text="ما لقينا اللعبة تلقائيًا. الصق مسارها أو اختره.";}Check();}
 void Check(){restore.Visible=!busy&&new Engine(package).CanRestore(path.Text.Trim());}
 /// <summary>
