@@ -10,9 +10,9 @@ using Xunit;
 namespace MineLia.Tests {
 /// <summary>The installer's window driven as a user would: its buttons are clicked and its messages pumped.</summary>
 [Collection("Steam home")] public class InstallerTests {
- static T Find<T>(Form form, string name) where T : Control { return (T)form.Controls.Find(name, true).Single(); }
+ internal static T Find<T>(Form form, string name) where T : Control { return (T)form.Controls.Find(name, true).Single(); }
  static InstallerForm Open(Package package, string root, int discovery = 0) { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); var form = new InstallerForm(package, root, discovery, null, null); form.Show(); Pump(() => false, 300); return form; }
- static void Pump(Func<bool> done, int milliseconds = 60000) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < milliseconds) { Application.DoEvents(); Thread.Sleep(10); } }
+ internal static void Pump(Func<bool> done, int milliseconds = 60000) { var clock = Stopwatch.StartNew(); while (!done() && clock.ElapsedMilliseconds < milliseconds) { Application.DoEvents(); Thread.Sleep(10); } }
  /// <summary>Clicks a button and waits for the form to take input again; returns the hint it shows.</summary>
  static string Click(InstallerForm form, string button) { Find<Button>(form, button).PerformClick(); Pump(() => Find<Button>(form, "Install").Enabled); return Find<Label>(form, "Hint").Text; }
  static string Text(string game) { return File.ReadAllText(Path.Combine(game, "LanternRoad_Data/StreamingAssets/text.txt")); }

@@ -145,7 +145,7 @@ public class ApplicationUpdateTransport {
         return ApplicationUpdate.Parse(data, sig, key, DateTime.UtcNow);
     }
 
-    private static byte[] Fetch(string url, int limit, CancellationToken cancellation) {
+    internal static byte[] Fetch(string url, int limit, CancellationToken cancellation) {
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
         // Disabling redirects ensures the body comes from the requested address. Both timeouts are
         // 5 seconds.

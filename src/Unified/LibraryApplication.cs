@@ -19,7 +19,7 @@ namespace SolteBex.Unified {
  }
  static class LibraryProgram {
   [STAThread] static void Main(string[]args){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
-   try{string key;using(var s=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Library.PublicKey.xml"))using(var r=new StreamReader(s))key=r.ReadToEnd();new LibraryApplication(new LibraryCatalog(),key,args).Run(args);}catch(Exception ex){using(var d=new BrandDialog("تعذر فتح مكتبة التعريبات",ex.Message,false))d.ShowDialog();}
+   try{string key;using(var s=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Library.PublicKey.xml"))using(var r=new StreamReader(s))key=r.ReadToEnd();LibraryCatalog catalog;try{catalog=LibraryCatalog.Load(LibraryEnvironment.DefaultCache,key);}catch{catalog=new LibraryCatalog();}new LibraryApplication(catalog,key,args).Run(args);}catch(Exception ex){using(var d=new BrandDialog("تعذر فتح مكتبة التعريبات",ex.Message,false))d.ShowDialog();}
   }
  }
 }

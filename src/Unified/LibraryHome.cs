@@ -133,7 +133,7 @@ public sealed class LibraryHome : BrandForm {
   this.catalog = catalog; this.publicKey = publicKey; this.environment = environment ?? new LibraryEnvironment(); this.updateTransport = updateTransport ?? new ApplicationUpdateTransport();
   // Without a cacheRoot, the cache sits in a fixed subfolder of the per-user local application
   // data folder.
-  cache = cacheRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MineLia/Content/v1");
+  cache = cacheRoot ?? LibraryEnvironment.DefaultCache;
   Name = "MineLiaLibrary";
   Text = "MineLia — مكتبة التعريبات"; BackColor = LibraryTheme.Background;
   // These sizes are in unscaled pixels. OnLoad sets the minimum size again through Px once the DPI

@@ -63,7 +63,7 @@ namespace SolteBex.Unified {
   /// zero return before then throws. Empty files and files over the limit are rejected before the
   /// buffer is allocated.
   /// </summary>
-  static byte[]ReadLimited(string path,int maximum){using(var f=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){if(f.Length<1||f.Length>maximum)throw new InvalidDataException("حجم بيانات التجربة غير صالح.");var buffer=new byte[(int)f.Length];int offset=0;while(offset<buffer.Length){int n=f.Read(buffer,offset,buffer.Length-offset);if(n==0)throw new EndOfStreamException();offset+=n;}return buffer;}}
+  internal static byte[]ReadLimited(string path,int maximum){using(var f=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){if(f.Length<1||f.Length>maximum)throw new InvalidDataException("حجم بيانات التجربة غير صالح.");var buffer=new byte[(int)f.Length];int offset=0;while(offset<buffer.Length){int n=f.Read(buffer,offset,buffer.Length-offset);if(n==0)throw new EndOfStreamException();offset+=n;}return buffer;}}
   /// <summary>
   /// Load keeps ids unique, so SingleOrDefault finds at most one match.
   /// </summary>
