@@ -2,8 +2,8 @@
 # this machine): one HTTPS server on port 443 that serves the files under ROOT by their path, for
 # both hosts, with single byte ranges ("Range: bytes=N-" or "bytes=N-M") as the content cache asks
 # for them. It writes ROOT/software/minelia/library/state.json in LibraryService's schema at start;
-# --maintenance puts the service under maintenance; --rate sends at most N bytes a second, in 64-byte
-# pieces, so a download can be cancelled midway. Usage: serve.py ROOT [--maintenance] [--port N] [--rate N]
+# --maintenance puts the service under maintenance; --rate sends the archives (.zip) at most N bytes a second, in
+# 64-byte pieces, so a download can be cancelled midway. Usage: serve.py ROOT [--maintenance] [--port N] [--rate N]
 import http.server, json, os, re, ssl, sys, time
 
 root = os.path.abspath(sys.argv[1])
@@ -34,7 +34,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         for piece in range(start, end + 1, 64):
             self.wfile.write(data[piece:min(piece + 64, end + 1)])
             self.wfile.flush()
-            time.sleep(64 / rate if rate else 0)
+            time.sleep(64 / rate if rate and path.endswith('.zip') else 0)
 
 server = http.server.ThreadingHTTPServer(('127.0.0.1', port), Handler)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
