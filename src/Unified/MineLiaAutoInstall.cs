@@ -180,7 +180,7 @@ public string Acknowledge(string runningBinary,string runningVersion){
 }
 }
 public sealed class WebsiteAssociation:IWebsiteAssociation{
-const string Root=@"Software\Classes\minelia";
+internal const string Root=@"Software\Classes\minelia";
 /// <summary>
 /// Returns the default value of the open command key, or null when the key does not exist.
 /// </summary>
