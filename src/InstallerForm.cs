@@ -47,7 +47,7 @@ path.TextChanged+=(sender,args)=>Check();install.Click+=async(sender,args)=>awai
 FormClosing+=(sender,args)=>{if(busy)args.Cancel=true;};
 Shown+=async(sender,args)=>{if(root==null)await Find(discoveryMilliseconds);else Check();};
 Controls.AddRange(new Control[]{title,versions,hint,steps,address,browse,install,restore,progress,status,reminder,free});Controls.AddRange(links);AcceptButton=install;}
-Label Link(string text,string url,Rectangle bounds){var link=Brand.Label(text,bounds,10,Brand.Green);link.Font=new Font(link.Font,FontStyle.Underline);link.Cursor=Cursors.Hand;link.TextAlign=ContentAlignment.MiddleCenter;if(url!=null)link.Click+=(sender,args)=>{try{Process.Start(Environment.OSVersion.Platform==PlatformID.Unix?new ProcessStartInfo("xdg-open","\""+url+"\""){UseShellExecute=false}:new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception error){Show(error);}};return link;}
+Label Link(string text,string url,Rectangle bounds){var link=Brand.Label(text,bounds,10,Brand.Green);link.Font=new Font(link.Font,FontStyle.Underline);link.Cursor=Cursors.Hand;link.TextAlign=ContentAlignment.MiddleCenter;if(url!=null)link.Click+=(sender,args)=>{try{Brand.Browse(url);}catch(Exception error){Show(error);}};return link;}
 /// <summary>
 /// The search runs off the UI thread and is cancelled after the given time. A path that the user
 /// typed in the meantime is kept.

@@ -776,7 +776,7 @@ var social = LibraryTheme.ExternalLink("SettingsX", "حساب عرب باتش ع
  /// <summary>
  /// Opens the address through the shell. A launch failure is shown as an ordinary error.
  /// </summary>
- void OpenUrl(string url) { try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true }); } catch (Exception error) { ShowError(error); } }
+ void OpenUrl(string url) { try { Brand.Browse(url); } catch (Exception error) { ShowError(error); } }
  /// <summary>
  /// Runs once. It cancels background work before disposing the timers, tooltip and token sources.
  /// </summary>
