@@ -17,7 +17,7 @@ namespace MineLia.Tests {
 public sealed class Service : IDisposable {
  public static readonly string Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service");
  readonly Process server;
- public Service() { server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.GetFullPath(Path.Combine(Sample.Root, "../../../stubs/service/serve.py")) + "\" \"" + Root + "\" --rate 4096") { UseShellExecute = false }); for (int i = 0; i < 100; i++) { try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 443)) return; } catch { Thread.Sleep(100); } } }
+ public Service() { server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.GetFullPath(Path.Combine(Sample.Root, "../../../stubs/service/serve.py")) + "\" \"" + Root + "\" --rate 32768") { UseShellExecute = false }); for (int i = 0; i < 100; i++) { try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 443)) return; } catch { Thread.Sleep(100); } } }
  public void Maintenance(bool on) { File.WriteAllText(Path.Combine(Root, "software/minelia/library/state.json"), "{\"schema\":\"minelia-client-state-v1\",\"maintenance\":" + (on ? "true" : "false") + ",\"version\":\"0.5.0\",\"downloadPage\":\"https://minelia.example/installer/\"}"); }
  public void Dispose() { server.Kill(); server.WaitForExit(); }
 }
@@ -25,6 +25,8 @@ public sealed class Service : IDisposable {
  readonly Service service; public LibraryTests(Service service) { this.service = service; }
  static string Folder() { return Path.Combine(Path.GetTempPath(), "minelia-cache-" + Guid.NewGuid().ToString("N")); }
  static LibraryRelease Release(string id) { return new LibraryEnvironment(Folder()).Update(PreviewTests.Key(), new LibraryCatalog(), CancellationToken.None).Releases.Single(r => r.Id == id); }
+ static void InFreshData(Action run) { var kept = Environment.GetEnvironmentVariable("XDG_DATA_HOME"); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder()); try { run(); } finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", kept); } }
+ static ApplicationUpdateTransaction PrepareUpdate(string key, Action<long, long> progress) { var update = new ApplicationUpdateTransport().Read(key, CancellationToken.None); Assert.Equal("0.5.1", update.Version); return ApplicationUpdater.Prepare(update, key, new ApplicationUpdateTransport(), CancellationToken.None, progress); }
  static T Only<T>(Control parent) where T : Control { return parent.Controls.Cast<Control>().SelectMany(c => c is T ? new[] { (T)c } : new[] { Only<T>(c) }).SingleOrDefault(c => c != null); }
 
  [Fact] public void SizesAreShownInArabicUnits() {
@@ -76,5 +78,24 @@ public sealed class Service : IDisposable {
   var archive = Path.Combine(cache, release.ArchiveHash + ".zip"); var bytes = File.ReadAllBytes(archive); bytes[0] ^= 1; File.WriteAllBytes(archive, bytes);
   Assert.Throws<InvalidDataException>(() => ContentCache.Acquire(cache, release.Url, release.Bytes, release.ArchiveHash, CancellationToken.None, (done, total) => { })); Assert.False(File.Exists(archive));
  }
+ [Fact] public void TheOpenCommandNamesItsBinaryAndIsReplacedOnlyWhileItIsTheExpectedOne() {
+  var binary = Path.Combine(Path.GetTempPath(), "minelia app", "MineLia.exe"); Assert.Equal(binary, AppRegistration.OwnedBinary(AppRegistration.Command(binary)));
+  Assert.Null(AppRegistration.OwnedBinary("\"" + binary + "\" %1")); Assert.Null(AppRegistration.OwnedBinary("\"a\"b\" \"%1\""));
+  var installed = AppRegistration.InstallCurrent(); Assert.Equal(installed, AppRegistration.ReadOwnedCommand());
+  Assert.False(AppRegistration.ReplaceOwnedCommand(AppRegistration.Command(binary), "changed")); Assert.Equal(installed, AppRegistration.ReadOwnedCommand());
+  Assert.True(AppRegistration.ReplaceOwnedCommand(installed, AppRegistration.Command(binary))); Assert.Equal(binary, AppRegistration.OwnedBinary(AppRegistration.ReadOwnedCommand()));
+ }
+ [Fact] public void AnUpdateFromTheServiceIsPreparedThenAppliedAndTheNewVersionAcknowledgesIt() { InFreshData(() => {
+  var key = PreviewTests.Key(); AppRegistration.InstallCurrent(); long done = 0; var transaction = PrepareUpdate(key, (d, total) => done = d);
+  Assert.Equal("Prepared", transaction.Phase); Assert.Equal(new FileInfo(Path.Combine(Service.Root, "software/minelia/library/0.5.1/MineLia-0.5.1.zip")).Length, done);
+  int started = 0;
+  try { transaction.Apply((path, arguments) => { var process = ApplicationUpdater.Launch(path, arguments); started = process.Id; return process; }, 20000); } finally { try { Process.GetProcessById(started).Kill(); } catch (ArgumentException) { } }
+  transaction.Load(); Assert.Equal("Complete", transaction.Phase); Assert.Equal(AppRegistration.Command(transaction.Target), AppRegistration.ReadOwnedCommand());
+ }); }
+ [Fact] public void AnUpdateInterruptedWhileSwitchingIsRolledBackByTheNextStart() { InFreshData(() => {
+  var key = PreviewTests.Key(); var transaction = PrepareUpdate(key, (done, total) => { });
+  var journal = Path.Combine(ApplicationUpdateTransaction.DefaultRoot, transaction.Id, "transaction.xml"); File.WriteAllText(journal, File.ReadAllText(journal).Replace("phase=\"Prepared\"", "phase=\"Switching\""));
+  Assert.Contains("استعدنا حالة تحديث لم يكتمل", ApplicationUpdater.Reconcile(key)); transaction.Load(); Assert.Equal("RolledBack", transaction.Phase); Assert.Null(ApplicationUpdater.Reconcile(key));
+ }); }
 }
 }
