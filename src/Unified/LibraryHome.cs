@@ -163,7 +163,7 @@ public sealed class LibraryHome : BrandForm {
   prayer.RightToLeft = RightToLeft.Yes; prayer.TextAlign = ContentAlignment.MiddleCenter; update.Controls.Add(prayer, 0, 0);
   // Hidden until CheckApplicationUpdate finds a newer version. Clicking it opens the same dialog
   // as the settings button.
-  updateNotice = LibraryTheme.Link("ApplicationUpdateNotice", "يتوفر تحديث · ما الجديد؟"); updateNotice.Dock = DockStyle.Fill;
+  updateNotice = LibraryTheme.Link("ApplicationUpdateNotice", "يتوفر تحديث · ما الجديد؟"); updateNotice.AutoSize = true; updateNotice.Anchor = AnchorStyles.None;
   updateNotice.LinkColor = LibraryTheme.Accent; updateNotice.LinkBehavior = LinkBehavior.AlwaysUnderline; updateNotice.Visible = false;
   updateNotice.TextAlign = ContentAlignment.MiddleCenter; update.Controls.Add(updateNotice, 0, 1);
   updateNotice.LinkClicked += (_, _) => ShowApplicationUpdates();
