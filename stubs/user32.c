@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows API (user32.dll) under Mono on Linux, built into libuser32.so beside
- * the executables. It exports the one SendMessage that LibraryStatusText and LibrarySearchInput
+ * the executables (and installed by stubs/service/setup.sh for the updated library's copies). It exports the one SendMessage that LibraryStatusText and LibrarySearchInput
  * call: EM_GETSCROLLPOS (1245) fills the point with the control's horizontal offset, which is 0
  * here; EM_SETSCROLLPOS (1246) and EM_SETCUEBANNER (5377) are accepted.
  */

@@ -2,8 +2,11 @@
 # Setup for the stand-in service (serve.py), run as root: makes a self-made CA and a certificate for
 # minelia.example and downloads.example in /etc/minelia-stand-in (once), has the system trust the CA
 # (update-ca-certificates, whose hook also fills Mono's certificate store) and maps both hosts to
-# this machine in /etc/hosts.
+# this machine in /etc/hosts. It also installs the user32 stand-in (stubs/user32.c) for this machine, as
+# /usr/local/lib/libuser32.so, for the library's copies that the application update runs outside the
+# build folder.
 set -e
+gcc -shared -fPIC -o /usr/local/lib/libuser32.so "$(dirname "$0")/../user32.c" && ldconfig
 dir=/etc/minelia-stand-in
 if [ ! -f $dir/server.pem ]; then
   mkdir -p $dir && cd $dir
