@@ -141,11 +141,13 @@ static void VerifyTarget(string directory,ApplicationUpdate update){var executab
 void VerifyPrevious(){if(Engine.HashFile(Previous)!=(string)journal.Root.Attribute("previousSha256")||File.ReadAllText(Previous+".config")!=Configuration)throw new IOException("تغيرت نسخة الرجوع؛ توقف التحديث دون استبدالها.");}
 /// <summary>
 /// A missing parent process id counts as already exited. The start time is compared in UTC ticks so
-/// a reused process id is detected; on Unix to within a second, because Mono works out a process's
-/// start time from clock ticks since boot, which differs by milliseconds from one process to another, and the method throws rather than killing the parent if it is
-/// still running after the wait.
+/// a reused process id is detected, and the method throws rather than killing the parent if it is
+/// still running after the wait. On Unix the start time need only agree to within a second, because
+/// Mono reads it from clock ticks since boot and the reading differs by milliseconds between
+/// processes, and the wait polls HasExited, because Mono's WaitForExit returns at once for a process
+/// that it did not start.
 /// </summary>
-public void WaitForParent(int milliseconds){Load();int process=int.Parse((string)journal.Root.Attribute("parent"));long started=long.Parse((string)journal.Root.Attribute("started"));System.Diagnostics.Process parent;try{parent=System.Diagnostics.Process.GetProcessById(process);}catch(ArgumentException){return;}using(parent){var parentStarted=parent.StartTime;if(Math.Abs(parentStarted.ToUniversalTime().Ticks-started)>(Environment.OSVersion.Platform==PlatformID.Unix?TimeSpan.TicksPerSecond:0))throw new IOException("تغيرت هوية عملية التطبيق السابقة.");if(!parent.WaitForExit(milliseconds))throw new IOException("أغلق التطبيق السابق لإكمال التحديث. لم نفرض إغلاقه.");}}
+public void WaitForParent(int milliseconds){Load();int process=int.Parse((string)journal.Root.Attribute("parent"));long started=long.Parse((string)journal.Root.Attribute("started"));System.Diagnostics.Process parent;try{parent=System.Diagnostics.Process.GetProcessById(process);}catch(ArgumentException){return;}using(parent){var parentStarted=parent.StartTime;if(Math.Abs(parentStarted.ToUniversalTime().Ticks-started)>(Environment.OSVersion.Platform==PlatformID.Unix?TimeSpan.TicksPerSecond:0))throw new IOException("تغيرت هوية عملية التطبيق السابقة.");if(!(Environment.OSVersion.Platform==PlatformID.Unix?System.Threading.SpinWait.SpinUntil(()=>parent.HasExited,milliseconds):parent.WaitForExit(milliseconds)))throw new IOException("أغلق التطبيق السابق لإكمال التحديث. لم نفرض إغلاقه.");}}
 public void Apply(Func<string,string,System.Diagnostics.Process> launch,int acknowledgementMilliseconds){
  // Complete and RolledBack make Apply a no-op. Only Prepared and Switching can proceed; other
  // phases need Reconcile or Acknowledge.
