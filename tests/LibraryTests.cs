@@ -92,6 +92,14 @@ public sealed class Service : IDisposable {
   try { transaction.Apply((path, arguments) => { var process = ApplicationUpdater.Launch(path, arguments); started = process.Id; return process; }, 20000); } finally { try { Process.GetProcessById(started).Kill(); } catch (ArgumentException) { } }
   transaction.Load(); Assert.Equal("Complete", transaction.Phase); Assert.Equal(AppRegistration.Command(transaction.Target), AppRegistration.ReadOwnedCommand());
  }); }
+ [Fact] public void TheHelperWaitsForTheClosingLibraryButNotForAnotherProcessUnderItsId() { InFreshData(() => {
+  var transaction = PrepareUpdate(PreviewTests.Key(), (done, total) => { }); var binary = typeof(LibraryTests).Assembly.Location;
+  using (var shell = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 2 >/dev/null & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })) using (var closing = Process.GetProcessById(int.Parse(shell.StandardOutput.ReadLine()))) {
+   var started = closing.StartTime.ToUniversalTime().Ticks;
+   transaction.RebaseParent(binary, closing.Id, started - TimeSpan.TicksPerMinute); Assert.Contains("تغيرت هوية", Assert.Throws<IOException>(() => transaction.WaitForParent(30000)).Message);
+   transaction.RebaseParent(binary, closing.Id, started); var wait = Stopwatch.StartNew(); transaction.WaitForParent(30000); Assert.InRange(wait.ElapsedMilliseconds, 500, 20000);
+  }
+ }); }
  [Fact] public void AnUpdateInterruptedWhileSwitchingIsRolledBackByTheNextStart() { InFreshData(() => {
   var key = PreviewTests.Key(); var transaction = PrepareUpdate(key, (done, total) => { });
   var journal = Path.Combine(ApplicationUpdateTransaction.DefaultRoot, transaction.Id, "transaction.xml"); File.WriteAllText(journal, File.ReadAllText(journal).Replace("phase=\"Prepared\"", "phase=\"Switching\""));
