@@ -205,7 +205,7 @@ public sealed class LibraryHome : BrandForm {
   statusDetail = new LibraryStatusText { Name = "LibraryStatusDetail", AccessibleName = "تعليمات ونتيجة التعريب", Text = "", Dock = DockStyle.Fill, Margin = Padding.Empty, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = LibraryTheme.Workspace, ForeColor = LibraryTheme.Muted, Font = Brand.Font(11), RightToLeft = RightToLeft.Yes, ScrollBars = RichTextBoxScrollBars.Vertical, DetectUrls = false };
   progress = new BrandProgress { SoftCorners = true, FillColor = LibraryTheme.Accent, TrackColor = LibraryTheme.Field, Name = "LibraryProgress", Dock = DockStyle.Fill, Visible = false, RightToLeft = RightToLeft.Yes };
   percent = LibraryTheme.Label("LibraryPercent", "", 9); percent.ForeColor = LibraryTheme.Muted;
-  errorDetails = LibraryTheme.Link("LibraryErrorDetails", "عرض تفاصيل المشكلة"); errorDetails.Dock = DockStyle.Fill; errorDetails.Visible = false;
+  errorDetails = LibraryTheme.Link("LibraryErrorDetails", "عرض تفاصيل المشكلة"); errorDetails.AutoSize = true; errorDetails.Anchor = AnchorStyles.Right; errorDetails.Visible = false;
   stateArea.Controls.Add(status, 0, 0); stateArea.Controls.Add(statusDetail, 0, 1); stateArea.Controls.Add(progress, 0, 2); stateArea.Controls.Add(percent, 0, 3); stateArea.Controls.Add(errorDetails, 0, 4); workspace.Controls.Add(stateArea, 0, 3);
   // Column 1 is 0 wide, which hides the cancel button until progress reports that cancelling is
   // allowed. Row 1 holds the restore button and row 2 holds the manual-install link.
