@@ -47,6 +47,12 @@ namespace SolteBex { public sealed class Engine {
  /// </summary>
  public static string Safe(string root, string relative) { if(string.IsNullOrWhiteSpace(relative)||relative.Contains("\\")||relative.Contains(":")||relative.Split('/').Any(x=>x.Length==0||x=="."||x==".."||x.IndexOfAny(Path.GetInvalidFileNameChars())>=0||x.EndsWith(" ")||x.EndsWith(".")||Regex.IsMatch(x.Split('.')[0],"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$",RegexOptions.IgnoreCase))) throw new IOException("مسار ملف غير آمن."); string full=Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar))); string rootFull=Path.GetFullPath(root).TrimEnd('\\',Path.DirectorySeparatorChar); if(!full.StartsWith(rootFull+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("مسار خارج مجلد اللعبة."); NoLinks(full); return full; }
  /// <summary>
+ /// The drive that the free-space checks ask about for path: its root on Windows; where '/' is the
+ /// separator, the mount point that holds it, the longest DriveInfo.GetDrives() name that the full
+ /// path starts with, so that "/" does not stand for a game on a separate /home or second disk.
+ /// </summary>
+ public static string Drive(string path) { if(Path.DirectorySeparatorChar!='/') return Path.GetPathRoot(path); string full=Path.GetFullPath(path).TrimEnd('/')+"/"; return DriveInfo.GetDrives().Select(d=>d.Name).Where(name=>full.StartsWith(name.TrimEnd('/')+"/",StringComparison.Ordinal)).OrderBy(name=>name.Length).LastOrDefault() ?? Path.GetPathRoot(full); }
+ /// <summary>
  /// Throws on the first running process that matches; the using disposes that Process object as the
  /// exception leaves.
  /// </summary>
@@ -148,7 +154,7 @@ namespace SolteBex { public sealed class Engine {
   // GiB plus 1 GiB gives about 3.125 GiB, which the message rounds up to 4. The checked sum throws
   // on overflow.
   long required=checked(Size(root,package.Files)+PayloadSize(package)+128L*1024*1024);
-  if(new DriveInfo(Path.GetPathRoot(root)).AvailableFreeSpace<required) throw new IOException("المساحة غير كافية للتثبيت وحفظ الملفات الأصلية. تحتاج نحو "+Math.Ceiling(required/1024d/1024/1024).ToString("0",CultureInfo.InvariantCulture)+" جيجا فارغة على قرص اللعبة.");
+  if(new DriveInfo(Drive(root)).AvailableFreeSpace<required) throw new IOException("المساحة غير كافية للتثبيت وحفظ الملفات الأصلية. تحتاج نحو "+Math.Ceiling(required/1024d/1024/1024).ToString("0",CultureInfo.InvariantCulture)+" جيجا فارغة على قرص اللعبة.");
   // A reusable old backup is renamed to a unique "-previous-" folder instead of being deleted.
   if(resumePrepared) Directory.Move(backupDirectory,Safe(root,BackupName+"-previous-"+Guid.NewGuid().ToString("N")));
   XElement selected=package.Manifest.Root.Element("Sources").Elements("Source").Single(x=>(string)x.Attribute("id")==source);

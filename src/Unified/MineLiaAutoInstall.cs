@@ -109,7 +109,7 @@ public void Prepare(ApplicationUpdate update,Stream archive,string currentBinary
  if(Directory.Exists(DirectoryPath))throw new IOException("عملية التحديث موجودة. افحص نتيجتها قبل إعادتها.");if(!archive.CanSeek)throw new InvalidDataException("ملف التحديث لا يسمح بالتحقق.");archive.Position=0;if(archive.Length!=trusted.ArchiveBytes||Engine.Hash(archive)!=trusted.ArchiveHash)throw new InvalidDataException("حزمة التحديث لا تطابق الإصدار المعتمد.");
  // Requires three times the binary size plus 64 MiB of free space; a 10 MB binary needs about 94
  // MB.
- if(new DriveInfo(Path.GetPathRoot(Root)).AvailableFreeSpace<trusted.BinaryBytes*3+64L*1024*1024)throw new IOException("المساحة الحرة لا تكفي لتحديث آمن مع نسخة الرجوع.");
+ if(new DriveInfo(Engine.Drive(Root)).AvailableFreeSpace<trusted.BinaryBytes*3+64L*1024*1024)throw new IOException("المساحة الحرة لا تكفي لتحديث آمن مع نسخة الرجوع.");
  cancellation.ThrowIfCancellationRequested();Engine.NoLinks(currentBinary);
  Directory.CreateDirectory(DirectoryPath);var staged=Engine.Safe(DirectoryPath,"Staged");Directory.CreateDirectory(staged);archive.Position=0;
  using(var zip=new ZipArchive(archive,ZipArchiveMode.Read,true)){

@@ -157,8 +157,8 @@ namespace SolteBex.Unified {
 		}
 
 		/// <summary>
-		/// available, when given, receives the drive root and returns its free bytes; otherwise
-		/// DriveInfo is asked.
+		/// available, when given, receives the drive that holds root (Engine.Drive) and returns its
+		/// free bytes; otherwise DriveInfo is asked.
 		/// </summary>
 		public static void Validate(Package package, string root, bool restoring, Func<string, long> available = null) {
 			if (string.IsNullOrWhiteSpace(root) || root.Length < 3 || (!char.IsLetter(root[0]) || root[1] != ':' || root[2] != '\\') && (root[0] != '/' || Path.DirectorySeparatorChar != '/')) throw new IOException("اختَر مجلد اللعبة على قرص محلي.");
@@ -174,7 +174,7 @@ namespace SolteBex.Unified {
 			}
 			// Restoring counts no payload, so only twice the original size plus 64 MiB is
 			// required.
-			long required = Required(restoring ? 0 : payload, original), free = available == null ? new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root))).AvailableFreeSpace : available(Path.GetPathRoot(Path.GetFullPath(root)));
+			long required = Required(restoring ? 0 : payload, original), free = available == null ? new DriveInfo(Engine.Drive(Path.GetFullPath(root))).AvailableFreeSpace : available(Engine.Drive(Path.GetFullPath(root)));
 			// The message rounds up to whole gigabytes, so 1.2 GiB is shown as 2.
 			if (free < required) throw new IOException("المساحة الحرة لا تكفي للتحضير ونسخة الرجوع. تحتاج تقريبًا " + Math.Ceiling(required / 1073741824.0).ToString("0") + " GB على قرص اللعبة. لم تتغير ملفاتك.");
 		}
