@@ -160,9 +160,9 @@ public void Apply(Func<string,string,System.Diagnostics.Process> launch,int ackn
  try{Save("Switching");Directory.CreateDirectory(AppRoot);Engine.NoLinks(directory);var staged=Engine.Safe(DirectoryPath,"Staged");if(Directory.Exists(staged))VerifyTarget(staged,update);
   if(!Directory.Exists(directory)){VerifyTarget(staged,update);Directory.Move(staged,directory);}
   VerifyTarget(directory,update);
-  // Replace is expected to succeed only if the current command still equals oldCommand; a false
-  // result aborts into rollback.
-  if(oldCommand.Length>0){changedAssociation=association.Replace(oldCommand,newCommand);if(!changedAssociation)throw new IOException("تغير ربط الموقع أثناء التحديث. احتفظنا به دون استبداله.");}
+  // Replace is expected to succeed only if the current command still equals oldCommand, or an
+  // interrupted run already switched it to newCommand; anything else aborts into rollback.
+  if(oldCommand.Length>0){changedAssociation=association.Replace(oldCommand,newCommand)||association.Read()==newCommand;if(!changedAssociation)throw new IOException("تغير ربط الموقع أثناء التحديث. احتفظنا به دون استبداله.");}
   // Polls every 50 ms, reloading the journal, until the new process sets Complete or exits. An
   // exit, or a timeout with no acknowledgement, throws. A timeout while the process is still
   // running first records NeedsReview, and a Complete that raced in wins.
