@@ -43,8 +43,9 @@ namespace SolteBex.Unified {
   }
   public async System.Threading.Tasks.Task OpenRelease(string id){
    // opening is set before any await, which blocks new opens from clicks or links during
-   // verification.
-   if(opening||active!=null)return;opening=true;ActiveRelease=id;open.Enabled=games.Enabled=false;status.Text="نتحقق من حزمة التعريب قبل فتحها…";PreviewPayload payload=null;
+   // verification; a link posted while idle that finds another open already started waits in the
+   // queue.
+   if(opening||active!=null){if(ActiveRelease!=id&&!pending.Contains(id))pending.Enqueue(id);return;}opening=true;ActiveRelease=id;open.Enabled=games.Enabled=false;status.Text="نتحقق من حزمة التعريب قبل فتحها…";PreviewPayload payload=null;
    // Hashing runs off the UI thread. The installer then runs modally with this window hidden, and
    // active is set for the installer's whole lifetime.
    try{var release=catalog.Find(id);games.SelectedItem=release;payload=await System.Threading.Tasks.Task.Run(()=>catalog.Open(release));Action<string,bool> preflight=(root,restoring)=>SpaceRequirements.Validate(payload.Package,root,restoring,null);using(active=new InstallerForm(payload.Package,null,5000,preflight,release.Notices)){Hide();active.ShowDialog();}status.Text="تقدر تختار تعريبًا آخر، أو تغلق التطبيق.";}
