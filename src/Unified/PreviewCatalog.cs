@@ -42,16 +42,16 @@ namespace SolteBex.Unified {
    // is accepted, and its signatures are exactly 384 bytes, which matches the read limit above.
    // PersistKeyInCsp=false keeps the imported key out of the key store.
    using(var key=new RSACryptoServiceProvider()){key.PersistKeyInCsp=false;key.FromXmlString(publicKey);if(key.KeySize!=3072||signature.Length!=384||!key.VerifyData(data,CryptoConfig.MapNameToOID("SHA256"),signature))throw new InvalidDataException("تعذر التحقق من مصدر قائمة التعريبات. لم تتغير ملفات اللعبة.");}
-   XDocument document;using(var s=new MemoryStream(data))document=Package.ReadXml(s);var root2=document.Root;
+   XDocument document;using(var s=new MemoryStream(data))document=Package.ReadXml(s);var top=document.Root;
    // The root must carry only the schema attribute and contain nothing but Release elements.
-   if(root2==null||root2.Name!="MineLiaCatalog"||(string)root2.Attribute("schema")!="minelia-unified-local-preview-v1"||root2.Attributes().Count()!=1||root2.Elements().Any(e=>e.Name!="Release"))throw new InvalidDataException("صيغة قائمة التجربة غير مدعومة.");
-   var list=new List<PreviewRelease>();var ids=new HashSet<string>(StringComparer.Ordinal);long count;
-   foreach(var e in root2.Elements("Release")){
+   if(top==null||top.Name!="MineLiaCatalog"||(string)top.Attribute("schema")!="minelia-unified-local-preview-v1"||top.Attributes().Count()!=1||top.Elements().Any(e=>e.Name!="Release"))throw new InvalidDataException("صيغة قائمة التجربة غير مدعومة.");
+   var list=new List<PreviewRelease>();var ids=new HashSet<string>(StringComparer.Ordinal);long bytes;
+   foreach(var e in top.Elements("Release")){
     // Each entry needs exactly three attributes and exactly two child elements, PackageXml and
     // Notices, both holding plain text. NumberStyles.None rejects signs, spaces and separators, so
     // "1,024" or "-5" fails here.
-    if(e.Attributes().Count()!=3||e.Elements().Count()!=2||e.Element("PackageXml")==null||e.Element("PackageXml").HasElements||e.Element("Notices")==null||e.Element("Notices").HasElements||!long.TryParse((string)e.Attribute("bytes"),NumberStyles.None,CultureInfo.InvariantCulture,out count))throw new InvalidDataException("تعريف إصدار غير مكتمل.");
-    var release=new PreviewRelease((string)e.Attribute("id"),(string)e.Attribute("sha256"),count,e.Element("PackageXml").Value,e.Element("Notices").Value);
+    if(e.Attributes().Count()!=3||e.Elements().Count()!=2||e.Element("PackageXml")==null||e.Element("PackageXml").HasElements||e.Element("Notices")==null||e.Element("Notices").HasElements||!long.TryParse((string)e.Attribute("bytes"),NumberStyles.None,CultureInfo.InvariantCulture,out bytes))throw new InvalidDataException("تعريف إصدار غير مكتمل.");
+    var release=new PreviewRelease((string)e.Attribute("id"),(string)e.Attribute("sha256"),bytes,e.Element("PackageXml").Value,e.Element("Notices").Value);
     // The count is checked before Add, which allows at most 100 releases: the 101st entry throws.
     // A repeated id also throws.
     if(!ids.Add(release.Id)||list.Count==100)throw new InvalidDataException("قائمة التعريبات مكررة أو أكبر من المسموح.");list.Add(release);
