@@ -34,9 +34,9 @@ namespace SolteBex.Unified {
 			// A template that already carries Sources is used as given, and only the presence of
 			// its executable is checked.
 			if (template.Root.Element("Sources") != null) {
-				Package merged = new Package(new XDocument(template), payload);
-				if (!File.Exists(Engine.Safe(root, merged.Executable))) throw new IOException("اختَر مجلد اللعبة الذي يحتوي ملف تشغيلها.");
-				return merged;
+				Package package = new Package(new XDocument(template), payload);
+				if (!File.Exists(Engine.Safe(root, package.Executable))) throw new IOException("اختَر مجلد اللعبة الذي يحتوي ملف تشغيلها.");
+				return package;
 			}
 
 			string id = (string)template.Root.Attribute("gameId");
@@ -73,20 +73,20 @@ namespace SolteBex.Unified {
 					}
 
 					XDocument definition = new XDocument(template);
-					XElement source = definition.Root;
-					string executable = (string)source.Attribute("executable");
-					CheckMarker(Engine.Safe(root, executable), (string)source.Attribute("targetKind") == "xbox360");
-					foreach (XElement file in source.Element("Discovery").Elements("File")) {
+					XElement manifest = definition.Root;
+					string executable = (string)manifest.Attribute("executable");
+					CheckMarker(Engine.Safe(root, executable), (string)manifest.Attribute("targetKind") == "xbox360");
+					foreach (XElement file in manifest.Element("Discovery").Elements("File")) {
 						if (!File.Exists(Engine.Safe(root, (string)file.Attribute("path")))) throw new IOException("هذا المجلد لا يحتوي على ملفات اللعبة المطلوبة.");
 					}
-					foreach (XElement xex in source.Element("Discovery").Elements("Xex")) XboxIdentity.Verify(Engine.Safe(root, (string)xex.Attribute("path")), (string)xex.Attribute("titleId"), (int)xex.Attribute("disc"), (int)xex.Attribute("total"));
+					foreach (XElement xex in manifest.Element("Discovery").Elements("Xex")) XboxIdentity.Verify(Engine.Safe(root, (string)xex.Attribute("path")), (string)xex.Attribute("titleId"), (int)xex.Attribute("disc"), (int)xex.Attribute("total"));
 
 					// The executable is hashed before any target is examined; this value becomes
 					// the recipient's executable hash.
 					string baselineExe = Engine.HashFile(Engine.Safe(root, executable));
 					XElement recipient = new XElement("Source", new XAttribute("id", "captured-recipient")), installed = new XElement("Source", new XAttribute("id", "installed"));
 					bool complete = true;
-					foreach (XElement file in source.Element("Files").Elements("File")) {
+					foreach (XElement file in manifest.Element("Files").Elements("File")) {
 						string relative = (string)file.Attribute("path"), current = Engine.Safe(root, relative);
 						if (Directory.Exists(current)) throw new IOException("يوجد مجلد مكان ملف تعريب.");
 						XElement expected = new XElement("File", new XAttribute("path", relative));
@@ -103,11 +103,11 @@ namespace SolteBex.Unified {
 					// run is refused.
 					if (complete) throw new IOException("التعريب موجود بالفعل، ولا يوجد سجل استرجاع من هذا التطبيق. لم تتغير ملفات اللعبة.");
 					recipient.Add(new XElement("Executable", new XAttribute("sha", baselineExe)));
-					XElement installedFile = source.Element("Files").Elements("File").SingleOrDefault(f => (string)f.Attribute("path") == executable);
+					XElement installedFile = manifest.Element("Files").Elements("File").SingleOrDefault(f => (string)f.Attribute("path") == executable);
 					// If the executable is itself a patch target, the installed hash is the
 					// patched one; otherwise it stays the captured hash.
 					installed.Add(new XElement("Executable", new XAttribute("sha", installedFile == null ? baselineExe : (string)installedFile.Attribute("sha"))));
-					source.Add(new XElement("Sources", recipient, installed));
+					manifest.Add(new XElement("Sources", recipient, installed));
 
 					Package validated = new Package(definition, payload);
 					// Verification runs before anything is written, so a failed check leaves no
@@ -169,8 +169,8 @@ namespace SolteBex.Unified {
 			foreach (XElement file in package.Files) {
 				// When restoring, sizes come from the copies under BackupName/original, otherwise
 				// from the current game files; absent files add nothing.
-				string path = (string)file.Attribute("path"), other = Engine.Safe(root, restoring ? package.BackupName + "/original/" + path : path);
-				if (File.Exists(other)) original = checked(original + new FileInfo(other).Length);
+				string path = (string)file.Attribute("path"), measured = Engine.Safe(root, restoring ? package.BackupName + "/original/" + path : path);
+				if (File.Exists(measured)) original = checked(original + new FileInfo(measured).Length);
 			}
 			// Restoring counts no payload, so only twice the original size plus 64 MiB is
 			// required.
