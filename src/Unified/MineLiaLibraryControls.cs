@@ -176,7 +176,7 @@ namespace SolteBex.Unified
     }
     public static class LibraryTheme
     {
-        public static readonly Color Background=Brand.Background,Surface=Brand.Panel,Border=ColorTranslator.FromHtml("#1a1e1b"),Workspace=Brand.Panel,Field=Brand.Panel2,ScrollThumb=ColorTranslator.FromHtml("#68736b"),Focus=Brand.Green,Wordmark=ColorTranslator.FromHtml("#4cf99f"),WordmarkText=ColorTranslator.FromHtml("#f8f9f8"),Text=Brand.Text,Muted=Brand.Muted,Accent=Brand.Green,Soft=Brand.Soft,Selection=ColorTranslator.FromHtml("#172e1d"),Warning=ColorTranslator.FromHtml("#e4c28e");
+        public static readonly Color Background=Brand.Background,Surface=Brand.Panel,Border=ColorTranslator.FromHtml("#1a1e1b"),Workspace=Brand.Panel,Field=Brand.Raised,ScrollThumb=ColorTranslator.FromHtml("#68736b"),Focus=Brand.Green,Wordmark=ColorTranslator.FromHtml("#4cf99f"),WordmarkText=ColorTranslator.FromHtml("#f8f9f8"),Text=Brand.Text,Muted=Brand.Muted,Accent=Brand.Green,Soft=Brand.Soft,Selection=ColorTranslator.FromHtml("#172e1d"),Warning=ColorTranslator.FromHtml("#e4c28e");
         /// <summary>
         /// Builds a left-to-right label that fills its cell with no margin and is aligned
         /// middle-right.
