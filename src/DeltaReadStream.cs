@@ -35,7 +35,7 @@ void Finish(){if(finished)return;if(remaining!=0||operations!=0||recipe.ReadByte
 public override int Read(byte[] buffer,int offset,int count){if(buffer==null)throw new ArgumentNullException("buffer");if(offset<0||count<0||count>buffer.Length-offset)throw new ArgumentOutOfRangeException();if(position==targetLength){Finish();return 0;}if(count==0)return 0;if(remaining==0)Next();
 // A read is clamped to the current operation's remainder, so one call never spans two operations.
 // Literal bytes come straight from the recipe.
-Stream input=copy?source:recipe;int read=input.Read(buffer,offset,(int)Math.Min((long)count,remaining));if(read==0)throw new EndOfStreamException("ملف التجهيز غير مكتمل.");
+Stream input=copy?source:recipe;int read=input.Read(buffer,offset,(int)Math.Min(count,remaining));if(read==0)throw new EndOfStreamException("ملف التجهيز غير مكتمل.");
 position+=read;remaining-=read;if(position==targetLength)Finish();return read;}
 public override bool CanRead{get{return true;}}public override bool CanSeek{get{return false;}}public override bool CanWrite{get{return false;}}
 public override long Length{get{return targetLength;}}public override long Position{get{return position;}set{throw new NotSupportedException();}}

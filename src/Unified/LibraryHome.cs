@@ -60,13 +60,13 @@ public sealed class LibraryHome : BrandForm {
  readonly System.Collections.Generic.Queue<string> pending = new System.Collections.Generic.Queue<string>();
  readonly LibraryGameList games;
  readonly TextBox search, folder;
- readonly ListBox locations;
+ readonly LibraryLocationList locations;
  readonly Panel locationArea;
  readonly CheckBox history;
  readonly Label matches, title, pathHint, status, percent;
  readonly Label service;
  readonly LibraryVersionSummary versions;
- readonly RichTextBox statusDetail;
+ readonly LibraryStatusText statusDetail;
  readonly Label emptyResults;
  readonly BrandButton install, browse, cancel, preferences, restore;
  readonly TableLayoutPanel actions, stateArea;
@@ -194,7 +194,7 @@ public sealed class LibraryHome : BrandForm {
   pathSurface.Controls.Add(folder); browse = new BrandButton { UseWebsiteColors = true, Name = "LibraryBrowse", Text = "اختيار المجلد", Dock = DockStyle.Fill, Margin = Padding.Empty, Font = Brand.Font(10), TabIndex = 4 };
   pathRow.Controls.Add(pathSurface, 0, 0); pathRow.Controls.Add(browse, 1, 0); folderArea.Controls.Add(pathRow, 0, 1);
   locations = new LibraryLocationList { Name = "LibraryLocations", AccessibleName = "نسخ اللعبة التي عثرنا عليها", Dock = DockStyle.Fill, IntegralHeight = false, BackColor = LibraryTheme.Surface, ForeColor = LibraryTheme.Text, BorderStyle = BorderStyle.None, Font = Brand.Font(9), Visible = false, RightToLeft = RightToLeft.No };
-  locationArea = new LibraryListViewport((LibraryScrollingList)locations) { Name = "LibraryLocationsViewport", Visible = false };
+  locationArea = new LibraryListViewport(locations) { Name = "LibraryLocationsViewport", Visible = false };
   folderArea.Controls.Add(locationArea, 0, 2);
   pathHint = LibraryTheme.Label("LibraryPathHint", "", 9); pathHint.RightToLeft = RightToLeft.Yes; pathHint.TextAlign = ContentAlignment.MiddleLeft; pathHint.ForeColor = LibraryTheme.Muted; pathHint.AutoEllipsis = true; folderArea.Controls.Add(pathHint, 0, 3);
   workspace.Controls.Add(folderArea, 0, 2);
@@ -291,9 +291,9 @@ public sealed class LibraryHome : BrandForm {
   // Startup is put off until the window is visible. FitWorkingArea first shrinks the window to fit
   // the current screen.
   Shown += (_, _) => { FitWorkingArea(); StartupCompletion = Startup(); search.Focus(); };
-  motion = new LibraryWorkspaceMotion(this, viewport); var viewportParent = viewport.Parent;
+  motion = new LibraryWorkspaceMotion(this, viewport);
   // These relayout triggers only act after OnLoad, when scaled sizes are valid.
-  viewportParent.SizeChanged += (_, _) => { if (layoutScaled) LayoutActions(); }; statusDetail.TextChanged += (_, _) => { if (layoutScaled) LayoutActions(); }; pathHint.TextChanged += (_, _) => { if (layoutScaled) LayoutActions(); };
+  viewport.Parent.SizeChanged += (_, _) => { if (layoutScaled) LayoutActions(); }; statusDetail.TextChanged += (_, _) => { if (layoutScaled) LayoutActions(); }; pathHint.TextChanged += (_, _) => { if (layoutScaled) LayoutActions(); };
   // A second Shown handler, which runs after the first because it was subscribed later. It
   // performs the first full layout and then starts the motion object.
   Shown += (_, _) =>
@@ -496,7 +496,7 @@ var social = LibraryTheme.ExternalLink("SettingsX", "حساب عرب باتش ع
   else { title.Text = PresentationText.Readable((string)release.Template.Root.Attribute("gameName")); title.TextAlign = ContentAlignment.BottomLeft; versions.ShowRelease(release); status.Text = "راجع المسار، ثم ثبّت التعريب"; status.ForeColor = LibraryTheme.Text; statusDetail.Text = "نتحقق من نسخة اللعبة ونحفظ ملفات الرجوع تلقائيًا."; }
   UpdateActions();
   // Faults are observed here so a failed discovery does not leave an unobserved task exception.
-  var activeDiscovery = Discover(); _ = activeDiscovery.ContinueWith(t => GC.KeepAlive(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+  _ = Discover().ContinueWith(t => GC.KeepAlive(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
  }
  /// <summary>
  /// Searches for the selected game's folder in the background, waits up to 4.5 seconds, then fills
@@ -526,7 +526,7 @@ var social = LibraryTheme.ExternalLink("SettingsX", "حساب عرب باتش ع
      var cancelled = token.IsCancellationRequested; discovery.Cancel();
      // The timed-out worker keeps running. Its fault, if any, is observed so it does not go
      // unobserved.
-     var abandoned = discoveryWorker.ContinueWith(t => GC.KeepAlive(t.Exception), TaskContinuationOptions.OnlyOnFaulted); GC.KeepAlive(abandoned);
+     _ = discoveryWorker.ContinueWith(t => GC.KeepAlive(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
      if (!IsDisposed && captured == selection && !cancelled) pathHint.Text = "اختر المجلد يدويًا للمتابعة."; return;
     }
     // Drops the result if the form is gone, the search was cancelled or another game has been
@@ -613,7 +613,7 @@ var social = LibraryTheme.ExternalLink("SettingsX", "حساب عرب باتش ع
    workspace.Bounds = new Rectangle(content.Padding.Left, content.Padding.Top, Math.Max(1, content.ClientSize.Width - content.Padding.Horizontal), Math.Max(1, content.ClientSize.Height - content.Padding.Vertical));
    // The motion object animates the viewport toward the new height instead of jumping there.
    motion.SetTargetHeight(content.Height);
-   ((LibraryStatusText)statusDetail).UpdateViewport();
+   statusDetail.UpdateViewport();
   }
   } finally { layoutActionsUpdating = false; }
  }

@@ -68,7 +68,7 @@ void SaveUnlocked(string phase){
  var temporary=Engine.Safe(DirectoryPath,"journal-"+Guid.NewGuid().ToString("N")+".new");
  // Flush(true) pushes the bytes to disk before the swap, so the journal is only ever replaced by a
  // fully written copy.
- using(var destination=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){byte[] bytes;bytes=System.Text.Encoding.UTF8.GetBytes(journal.ToString(SaveOptions.DisableFormatting));destination.Write(bytes,0,bytes.Length);destination.Flush(true);}
+ using(var destination=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None)){var bytes=System.Text.Encoding.UTF8.GetBytes(journal.ToString(SaveOptions.DisableFormatting));destination.Write(bytes,0,bytes.Length);destination.Flush(true);}
  if(File.Exists(FilePath))File.Replace(temporary,FilePath,Engine.Safe(DirectoryPath,"journal-"+Guid.NewGuid().ToString("N")+".previous"));else File.Move(temporary,FilePath);
 }
 /// <summary>
